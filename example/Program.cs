@@ -31,11 +31,12 @@ namespace ZombieTransportation.Example
             level.Generated = true;
             Engine.Step();
             SoulBell[] bells = Bells();
-            foreach (GameObject zombie in zombies)
-                Console.WriteLine(zombie.name + " at " + zombie.transform.position + ": companion bell at " +
-                    bells.OrderBy(bell => Vector3.Distance(bell.transform.position, zombie.transform.position)).First().transform.position);
+            SoulBell[] companions = zombies.Select(zombie =>
+                bells.OrderBy(bell => Vector3.Distance(bell.transform.position, zombie.transform.position)).First()).ToArray();
+            for (int index = 0; index < zombies.Length; index++)
+                Console.WriteLine(zombies[index].name + " at " + zombies[index].transform.position + ": companion bell at " + companions[index].transform.position);
 
-            SoulBell held = bells.OrderBy(bell => Vector3.Distance(bell.transform.position, zombies[0].transform.position)).First();
+            SoulBell held = companions[0];
             AudioSource audio = held.GetComponent<AudioSource>();
             PhysGrabber player = Host.AddPlayer(new Vector3(0f, 0f, 9f), 180f);
             Host.Grab(player, held.gameObject, true);
