@@ -14,12 +14,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -91,13 +89,8 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
-        {
-            Description = description;
-            AcceptableValues = acceptableValues;
-        }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) => AcceptableValues = acceptableValues;
 
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
     }
 

@@ -84,14 +84,15 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Destroys at once: OnDisable on every enabled behaviour, then OnDestroy on every woken one.
+        /// Destroys a GameObject and its children at once: OnDisable on every enabled behaviour, then
+        /// OnDestroy on every woken one.
         /// </summary>
         public static void Destroy(Object obj)
         {
             if (!obj)
                 return;
-            List<GameObject> objects = obj is GameObject root ? root.transform.Hierarchy().Select(part => part.gameObject).ToList() : new List<GameObject>();
-            List<Component> parts = obj is Component single ? new List<Component> { single } : objects.SelectMany(item => item.components).ToList();
+            List<GameObject> objects = ((GameObject)obj).transform.Hierarchy().Select(part => part.gameObject).ToList();
+            List<Component> parts = objects.SelectMany(item => item.components).ToList();
             foreach (Behaviour behaviour in parts.OfType<Behaviour>().Where(behaviour => behaviour.active))
             {
                 behaviour.active = false;
@@ -100,10 +101,7 @@ namespace UnityEngine
             foreach (Behaviour behaviour in parts.OfType<Behaviour>().Where(behaviour => behaviour.awoken))
                 behaviour.Send("OnDestroy");
             foreach (Component part in parts)
-            {
                 part.destroyed = true;
-                part.gameObject.components.Remove(part);
-            }
             foreach (GameObject item in objects)
             {
                 item.destroyed = true;
