@@ -168,10 +168,9 @@ namespace ZombieTransportation
             QueueState queue = GetQueue(target);
             ZombieValuable predecessor = FindPredecessor(queue);
             int expectedPredecessor = predecessor ? predecessor.QueueId() : 0;
-            // A pulse counts as new on first sight or when the zombie ahead changes;
-            // queue.sequence is stored but not compared here, so only the predecessor identity can
-            // restart the turn-and-face step.
-            bool newPulse = observedPulseSequence == 0 ||
+            // A pulse counts as new on first sight, when the bell's pulse sequence changes or when
+            // the zombie ahead changes.
+            bool newPulse = observedPulseSequence != queue.sequence ||
                             expectedPredecessor != predecessorId;
             observedPulseSequence = queue.sequence;
             predecessorId = expectedPredecessor;

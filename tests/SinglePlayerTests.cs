@@ -61,7 +61,16 @@ namespace ZombieTransportation.Tests
             Host.Swing(bell.gameObject, player, Vector3.right, 1f);
             Assert.Equal(new Vector3(0f, 0f, 6f), first.transform.position);
             Assert.NotEqual(0f, Quaternion.Angle(Quaternion.identity, first.transform.rotation));
-            Host.Swing(bell.gameObject, player, Vector3.right, 6f);
+            // Once walking, each new pulse stops the head of the queue for its response delay.
+            Vector3 last = first.transform.position;
+            int stoodForPulse = 0;
+            Host.Swing(bell.gameObject, player, Vector3.right, 6f, () =>
+            {
+                if (first.transform.position.Equals(last) && !last.Equals(new Vector3(0f, 0f, 6f)) && Vector3.Distance(last, bell.SoundPosition) > 1.8f)
+                    stoodForPulse++;
+                last = first.transform.position;
+            });
+            Assert.True(stoodForPulse >= 3);
 
             Vector3 toSound = bell.SoundPosition - first.transform.position;
             Assert.InRange(toSound.magnitude, 1f, 1.7f + 0.04f);
