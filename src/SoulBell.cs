@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 
@@ -46,14 +47,14 @@ namespace ZombieTransportation
         /// Multiplayer uses Photon server time so ring expiry compares consistently across clients;
         /// single player uses unscaled local time.
         /// </summary>
-        private static double Clock => !GameManager.Multiplayer() ? Time.unscaledTimeAsDouble : Photon.Pun.PhotonNetwork.Time;
+        private static double Clock => !GameManager.Multiplayer() ? Time.unscaledTimeAsDouble : PhotonNetwork.Time;
         private float ringTimer => Mathf.Max(0f, (float)(ringUntil - Clock));
         public bool IsRinging => ringTimer > 0f && grab && !grab.dead && grab.playerGrabbing.Count > 0;
         public Transform Holder { get; private set; }
         public Vector3 SoundPosition => soundPosition;
         public int PulseSequence { get; private set; }
         public float HearingRange => hearingRange;
-        internal static readonly System.Collections.Generic.List<SoulBell> Active = new System.Collections.Generic.List<SoulBell>();
+        internal static readonly List<SoulBell> Active = new List<SoulBell>();
         /// <summary>
         /// Negative clip indices are sentinels that never collide with a ringClips array index.
         /// </summary>
@@ -170,7 +171,7 @@ namespace ZombieTransportation
             // Sequence is incremented before sending so every broadcast carries a strictly
             // increasing number.
             if (GameManager.Multiplayer()) view.RPC(nameof(RingPulseRPC), RpcTarget.All, ringStrength, clipIndex, transform.position, ringUntil, ++stateSequence);
-            else { float singleStrength = ringStrength; int singleClip = clipIndex; Vector3 singlePosition = transform.position; double singleUntil = ringUntil; int singleSequence = ++stateSequence; RingPulseLogic(singleStrength, singleClip, singlePosition, singleUntil, singleSequence, true, Clock); }
+            else RingPulseLogic(ringStrength, clipIndex, transform.position, ringUntil, ++stateSequence, true, Clock);
         }
         [PunRPC] private void RequestSwing(int holderId, float strength, double requestTime, PhotonMessageInfo info)
         {
@@ -359,7 +360,7 @@ namespace ZombieTransportation
     }
     public sealed class BellPulseGate
     {
-        private readonly System.Collections.Generic.Dictionary<int,double> lastRequests = new System.Collections.Generic.Dictionary<int,double>();
+        private readonly Dictionary<int,double> lastRequests = new Dictionary<int,double>();
         private double nextPulse;
         public void Clear() { lastRequests.Clear(); nextPulse = 0; }
         public bool TryAccept(int holderId, double sent, double now, double cooldown)
