@@ -92,7 +92,7 @@ namespace ZombieTransportation
         private Vector3 visualOrigin;
         private Vector3 sizeOriginScale;
         private Quaternion waistOrigin;
-        private Quaternion paperOrigin;
+        private Quaternion talismanOrigin;
         private Vector3 previousPosition;
         private float phase;
         private float blend;
@@ -123,7 +123,7 @@ namespace ZombieTransportation
             if (waist)
                 waistOrigin = waist.localRotation;
             if (talisman)
-                paperOrigin = talisman.localRotation;
+                talismanOrigin = talisman.localRotation;
             previousPosition = transform.position;
         }
 
@@ -189,7 +189,7 @@ namespace ZombieTransportation
             }
 
             Vector3 soundPosition = target.SoundPosition;
-            Vector3 queueDestination = predecessor
+            Vector3 destination = predecessor
                 ? predecessor.body.position
                 : soundPosition;
 
@@ -204,7 +204,7 @@ namespace ZombieTransportation
                 }
 
                 // Answering a pulse means stopping where heard and facing it.
-                if (!StandAndFace(queueDestination))
+                if (!StandAndFace(destination))
                 {
                     corners = null;
                     return;
@@ -212,13 +212,10 @@ namespace ZombieTransportation
                 respondingToBell = false;
             }
 
-            Vector3 destination = predecessor
-                ? predecessor.body.position
-                : soundPosition;
             // The head of the queue stops at stopDistance from the bell; followers stop
             // QueueSpacing (1.25) from the body ahead.
-            float queueSpacing = predecessor ? QueueSpacing : stopDistance;
-            if (Vector3.Distance(body.position, destination) <= queueSpacing)
+            float stopRange = predecessor ? QueueSpacing : stopDistance;
+            if (Vector3.Distance(body.position, destination) <= stopRange)
             {
                 corners = null;
                 return;
@@ -274,13 +271,13 @@ namespace ZombieTransportation
             if (direction.sqrMagnitude <= 0.00001f)
                 return true;
 
-            Quaternion target = Quaternion.LookRotation(direction, Vector3.up);
-            float angle = Quaternion.Angle(body.rotation, target);
+            Quaternion facing = Quaternion.LookRotation(direction, Vector3.up);
+            float angle = Quaternion.Angle(body.rotation, facing);
             grab.OverrideKinematic(0.1f);
             grab.OverrideIndestructible(0.15f);
             body.MoveRotation(
                 Quaternion.RotateTowards(
-                    body.rotation, target, ResponseTurnSpeed * Time.fixedDeltaTime));
+                    body.rotation, facing, ResponseTurnSpeed * Time.fixedDeltaTime));
             // Reports readiness from the angle before this tick's turn; at 360 degrees per second
             // it needs one more tick after coming within 8 degrees.
             return angle <= ResponseReadyAngle;
@@ -578,7 +575,7 @@ namespace ZombieTransportation
             if (waist)
                 waist.localRotation = waistOrigin * Quaternion.Euler(HopPose.Waist(phase) * blend, 0f, 0f);
             if (talisman)
-                talisman.localRotation = paperOrigin * Quaternion.Euler(Mathf.Sin(phase * Mathf.PI * 2f) * 12f * blend, 0f, 0f);
+                talisman.localRotation = talismanOrigin * Quaternion.Euler(Mathf.Sin(phase * Mathf.PI * 2f) * 12f * blend, 0f, 0f);
         }
 
         private void OnDisable()
@@ -591,7 +588,7 @@ namespace ZombieTransportation
             blend = phase = 0f;
             if (visualRoot) visualRoot.localPosition = visualOrigin;
             if (waist) waist.localRotation = waistOrigin;
-            if (talisman) talisman.localRotation = paperOrigin;
+            if (talisman) talisman.localRotation = talismanOrigin;
         }
     }
 }
